@@ -86,6 +86,7 @@ namespace PELTELOR.ElreVia.SecurityAgent.Tests
                 t.Select(t.Devices, "PLC_1");
                 t.Select(t.Certs, "Web server");
                 string file = Path.Combine(t.Folder, "web.cer");
+                Options.CertPath = Path.GetTempPath();
 
                 t.AnswerFile(file);
                 t.Button("_btnUploadCert").PerformClick();

@@ -42,6 +42,9 @@ namespace PELTELOR.ElreVia.SecurityAgent.Tests
             this.Device2 = this.AddDevice("PLC_2");
             Directory.CreateDirectory(this.Folder);
 
+            // The file dialogs start in an existing folder, whatever Mono's dialog last used.
+            Options.CertPath = this.Folder;
+
             APEnvironment.Engine = this.Engine;
             APEnvironment.ObjectMgr = this.ObjectMgr;
             APEnvironment.OnlineMgr = this.OnlineMgr;
