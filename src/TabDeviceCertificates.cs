@@ -716,7 +716,7 @@ namespace PELTELOR.ElreVia.SecurityAgent
                                 certNode.UpdateProgressImage(Helper.BITMAP_REFRESH);
 
                                 // inform dialog about (external) change of one of the entries
-                                this._modelCerts.RaiseChanged(new TreeTableModelEventArgs(certNode, 0, null));
+                                this._modelCerts.RaiseChanged(new TreeTableModelEventArgs(null, 0, certNode));
 
                                 // First status request before the loop. If it already reports
                                 // Synchronized, the loop is skipped.
@@ -970,6 +970,10 @@ namespace PELTELOR.ElreVia.SecurityAgent
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                APEnvironment.ObjectMgr.ProjectClosing -= new ProjectClosingEventHandler(ObjectMgr_ProjectClosing);
             }
             base.Dispose(disposing);
         }
