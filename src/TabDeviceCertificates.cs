@@ -293,12 +293,12 @@ namespace PELTELOR.ElreVia.SecurityAgent
                 CertNode sourceCertNode
                     = this._treeCerts.GetModelNode(te.Node) as CertNode;
 
-                InfoNode targetPlcNode
+                InfoNode sourceStoreNode
                     = this._treeDevices.GetModelNode(this._treeDevices.SelectedNodes[0]) as InfoNode;
 
                 if (sourceCertNode != null
                     && sourceCertNode.Certificate is IX509CustomCertificate
-                    && targetPlcNode != null)
+                    && sourceStoreNode != null)
                 {
                     // DragEventArgs coordinates are in screen space and must be converted to
                     // client space before hit testing.
@@ -311,16 +311,16 @@ namespace PELTELOR.ElreVia.SecurityAgent
                              as InfoNode;
 
                         if (dropTargetNode != null
-                            && targetPlcNode != null)
+                            && sourceStoreNode != null)
                         {
                             // ObjectGuid identifies the device, so all stores of one device share
                             // it.
-                            if (dropTargetNode.ObjectGuid != targetPlcNode.ObjectGuid)
+                            if (dropTargetNode.ObjectGuid != sourceStoreNode.ObjectGuid)
                             {
                                 APEnvironment.MessageService.Information(Resources.Hint_MovingCertsToDifferentPlcNotSupported, "TabDeviceCertificates_Info_DragDrop");
                                 return;
                             }
-                            else if (dropTargetNode.TrustLevel != targetPlcNode.TrustLevel
+                            else if (dropTargetNode.TrustLevel != sourceStoreNode.TrustLevel
                                 && dropTargetNode.Usage == InfoNodeUsage.CertStore)
                             {
                                 IOnlineDevice3 onlineDevice
@@ -345,11 +345,11 @@ namespace PELTELOR.ElreVia.SecurityAgent
                                         onlineDevice.SharedConnect(this);
 
                                         ((IOnlineX509CertificateAgent)onlineDevice)
-                                            .MoveCert(((IX509CustomCertificate)sourceCertNode.Certificate).AccessPlcThumbprint(), targetPlcNode.TrustLevel, dropTargetNode.TrustLevel, null, null);
+                                            .MoveCert(((IX509CustomCertificate)sourceCertNode.Certificate).AccessPlcThumbprint(), sourceStoreNode.TrustLevel, dropTargetNode.TrustLevel, null, null);
 
                                         // The list is refilled from the source store, so the moved
                                         // certificate drops out of view.
-                                        this._modelCerts.Refill(targetPlcNode);
+                                        this._modelCerts.Refill(sourceStoreNode);
                                     }
                                     catch (Exception ex)
                                     {
